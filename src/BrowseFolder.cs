@@ -11,7 +11,7 @@ namespace csv2x
 		/// <summary>
 		/// フォルダブラウザ
 		/// </summary>
-		private FolderNameEditor.FolderBrowser fb = new FolderNameEditor.FolderBrowser();
+		private FolderBrowserDialog fb = new FolderBrowserDialog();
 
 		/// <summary>
 		/// フォルダブラウザ
@@ -24,7 +24,7 @@ namespace csv2x
 			fb.Description = description;
 			// Any result other than OK returns an empty string, which the caller treats as cancel.
 			if( fb.ShowDialog(owner) == DialogResult.OK ){
-				return fb.DirectoryPath;
+				return fb.SelectedPath;
 			}
 			return string.Empty;
 		}
