@@ -47,7 +47,7 @@ namespace DxVBLib
 
 		private static int Channel(float c)
 		{
-			return (int)Math.Round(Math.Max(0, Math.Min(1, c)) * 255);
+			return (int)Math.Round(c * 255);
 		}
 
 		public Direct3DRM3 Direct3DRMCreate()
