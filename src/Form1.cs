@@ -259,6 +259,7 @@ namespace csv2x
 			Direct3DRMMeshBuilder3	mb = null;
 			Direct3DRMTexture3	texture = null;
 
+			try{
 			while( true ){
 				i++;
 				string line = read.ReadLine();
@@ -378,7 +379,9 @@ namespace csv2x
 					break;
 				}
 			}
-			read.Close();
+			}finally{
+				read.Close();
+			}
 
 			// Merges the last open builder; if the file had no createmeshbuilder, mb and mbTemp
 			// are both null and the next call throws.

@@ -75,6 +75,10 @@ namespace csv2x.Tests
 				Assert.Equal(3, bar.Value);
 			}
 			for(int i = 0; i < 3; i++) Assert.StartsWith("xof 0302txt 0032", File.ReadAllText(Path.Combine(dir, "f" + i + ".x")));
+			// A line that throws still lets go of its file.
+			string bad = Folder("addvertex,0,0,0\n");
+			Assert.Throws<NullReferenceException>(() => Start(bad));
+			File.Open(Path.Combine(bad, "f0.csv"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 		}
 
 		[Fact]
