@@ -337,10 +337,10 @@ namespace csv2x
 						mb.SetColor( McD3dLib.CreateColorArgb((int)vect[3], (int)vect[0], (int)vect[1], (int)vect[2]) );
 					break;
 				case "cube": // cube
-					McD3dLib.Cube(ref mb, (float)vect[0], (float)vect[1], (float)vect[2]);
+					McD3dLib.Cube(ref mb, vect[0], vect[1], vect[2]);
 					break;
 				case "cylinder": // cylinder
-					McD3dLib.Cylinder(ref mb, (int)vect[0], (float)vect[1], (float)vect[2], (float)vect[3]);
+					McD3dLib.Cylinder(ref mb, (int)vect[0], vect[1], vect[2], vect[3]);
 					break;
 				case "translate": // translate
 					mb.Translate(vect[0], vect[1], vect[2]);

@@ -123,15 +123,15 @@ namespace csv2x
 			float sn = 0;
 
 			for(int i = 0; i < n; ++i){
-				cs = (float)Math.Cos((float)i / (float)n * 2f * System.Math.PI);
-				sn = (float)Math.Sin((float)i / (float)n * 2f * System.Math.PI);
+				cs = (float)Math.Cos((float)i / n * 2f * System.Math.PI);
+				sn = (float)Math.Sin((float)i / n * 2f * System.Math.PI);
 
 				// Vertices alternate top and bottom: top ring i is 2*i and bottom ring i is 2*i+1.
 				// Each vertex gets one normal at the same index, which the side faces rely on.
-				mb.AddVertex((float)(a1 * cs), (float)(h / 2), (float)(a1 * sn));
+				mb.AddVertex(a1 * cs, h / 2, a1 * sn);
 				mb.AddNormal(0, 0, 0);
 
-				mb.AddVertex((float)(a2 * cs), (float)(-h / 2), (float)(a2 * sn));
+				mb.AddVertex(a2 * cs, -h / 2, a2 * sn);
 				mb.AddNormal(0, 0, 0);
 			} /* for */
 
