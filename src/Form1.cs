@@ -348,7 +348,7 @@ namespace csv2x
 				case "rotate": // rotate
 					// The CSV angle is in degrees; for example 90 becomes about 1.5708 radians.
 					// Rotate may replace mb with a new builder, which is why it is passed by ref.
-					McD3dLib.Rotate(_rm, ref mb, vect[0], vect[1], vect[2], vect[3] * 3.1415927f / 180f);
+					McD3dLib.Rotate(_rm, ref mb, vect[0], vect[1], vect[2], vect[3] * (float)Math.PI / 180f);
 					break;
 				case "generatenormals": // generate_normals
 					mb.GenerateNormals(0, 0);
